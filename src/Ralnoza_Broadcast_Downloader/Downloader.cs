@@ -172,6 +172,19 @@ namespace ZendeZo
             OpenSettingsIni();
         }
 
+        // Åpner Settings.ini i programmet systemet bruker for filen
+        private static void OpenSettingsIni()
+        {
+            try
+            {
+                System.Diagnostics.Process.Start(new ProcessStartInfo(Path.GetFullPath(AllSettings.SettingsFileName)) { UseShellExecute = true });
+            }
+            catch (Exception ex)
+            {
+                ToAllError("OpenSettingsIni", AllSettings.SettingsFileName, ex);
+            }
+        }
+
         //########
         private static async Task Process(Settings settings)
         {
@@ -188,7 +201,7 @@ namespace ZendeZo
                     if (!d.IsReady)
                         continue;
 
-                    if ((d.Name != settings.destinationDirectory[..settings.destinationDirectory.IndexOf(':')] + ":\\") || // Bare sjekk der skal skrives til
+                    if ((d.Name != Path.GetPathRoot(settings.destinationDirectory)) || // Bare sjekk der skal skrives til
                         (d.TotalFreeSpace >= 50000000))
                         continue;
 
@@ -448,7 +461,7 @@ namespace ZendeZo
         public class Settings
         {
             //########
-            public readonly string ThisDirectory = Path.GetDirectoryName(Assembly.GetEntryAssembly()!.Location) + "\\";
+            public readonly string ThisDirectory = Path.GetDirectoryName(Assembly.GetEntryAssembly()!.Location) + Path.DirectorySeparatorChar;
             public readonly string SettingsFileName = "Settings.ini";
             private const char Value = '=';
             public string username = "";
@@ -481,6 +494,7 @@ namespace ZendeZo
                     {
                         MessageBox.Show("Settings.ini finnes ikke i " + ThisDirectory);
                         Application.Exit();
+                        Shutdown = true; // Mono sender ikke FormClosing til et skjult skjema
                     }
 
                     ToAllError("GetAllSettings", "Filen finnes ikke: " + SettingsFileName);
@@ -553,7 +567,7 @@ namespace ZendeZo
                             _ServiceList.Add(service);
                             break;
                         case "KOPIERTIL":                   //########
-                            string? ParentDir = Path.GetDirectoryName(value);
+                            string? ParentDir = value == "" ? "" : Path.GetDirectoryName(value);
                             ParentDir ??= string.Empty;
 
                             if ((!Directory.Exists(ParentDir)) && (ParentDir != ""))
@@ -572,6 +586,7 @@ namespace ZendeZo
                                     {
                                         MessageBox.Show("Feil med KopierTil i ini-filen");
                                         Application.Exit();
+                                        Shutdown = true; // Mono sender ikke FormClosing til et skjult skjema
                                     }
                                     return false;
                                 }
@@ -598,6 +613,7 @@ namespace ZendeZo
                                 {
                                     MessageBox.Show("Feil med MINUTTER i ini-filen");
                                     Application.Exit();
+                                    Shutdown = true; // Mono sender ikke FormClosing til et skjult skjema
                                 }
 
                                 JBLibrary.Log.ToAllWarn("GetAllSettings", "Ugyldig MINUTTER i ini-filen");

@@ -9,7 +9,7 @@ namespace JBLibrary
         /// Return mid tekst. Tom start streng og slut streng er gylding. Disse må man dog angive.
         /// var tekst: String = FuncKlasse.BetweenTags(streng, "Start", "Slut")
         /// </summary>
-        public string BetweenTags(string Tekst, string Fra, string Til, bool LogEvents)
+        public string BetweenTags(string Tekst, string Fra, string Til, bool LogEvents = false)
         {
             try
             {
