@@ -80,6 +80,11 @@ public partial class MainForm : Form
         try
         {
             MainCode.StartUp();
+            // Under Mono når ikke Application.Exit et skjult skjema, så avslutt som "Avslutt" gjør.
+            if (MainCode.Shutdown)
+            {
+                CloseApplication();
+            }
         }
         catch (Exception ex)
         {
@@ -217,8 +222,9 @@ public partial class MainForm : Form
             WindowState = FormWindowState.Normal;
         }
 
-        Hide();
+        // Mono viser vinduet igjen når ShowInTaskbar endres etter Hide.
         ShowInTaskbar = false;
+        Hide();
         _hiding = false;
     }
 
@@ -337,6 +343,12 @@ public partial class MainForm : Form
         if (e.Control && e.KeyCode == Keys.A)
         {
             iniTextBox.SelectAll();
+            e.SuppressKeyPress = true;
+        }
+        // Mono kaller ikke ProcessCmdKey fra Application.DoEvents, som MainLoop venter med.
+        else if (e.Control && e.KeyCode == Keys.S)
+        {
+            SaveSettings();
             e.SuppressKeyPress = true;
         }
     }
