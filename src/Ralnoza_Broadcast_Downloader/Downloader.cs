@@ -447,7 +447,7 @@ namespace ZendeZo
                 catch (WebException wex)
                 {
                     using var responseReader = new StreamReader(wex.Response!.GetResponseStream());
-                    string responseText = await responseReader.ReadToEndAsync(); ;
+                    string responseText = responseReader.ReadToEnd(); // Mono avbryter ReadToEndAsync på et feilsvar
                     ToAll("Generate", responseText, wex);
                 }
             }
