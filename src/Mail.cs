@@ -13,7 +13,7 @@ namespace JBLibrary
       private readonly Tools TORVIRIA = new();
 
       private static readonly string MailFile = "Mail.ini";
-      private static readonly string MailFilePath = Directory.GetCurrentDirectory() + "\\";
+      private static readonly string MailFilePath = Directory.GetCurrentDirectory() + Path.DirectorySeparatorChar;
 
       private readonly bool LogEvents = true;
       public string TilAdresse = "";
@@ -155,7 +155,7 @@ namespace JBLibrary
 
             SmtpClient smtpClient = new SmtpClient(Meg.SMTPServer)
             {
-               UseDefaultCredentials = true,
+               UseDefaultCredentials = false,
                Credentials = theNetworkCredential,
                Port = Meg.Port
             };

@@ -143,7 +143,7 @@ namespace JBLibrary
 
             foreach (string File in JBFiles.FilesInDirectory(Katalog, "*.*", false))
             {
-               string FileName = File.Substring(File.LastIndexOf("\\") + 1);
+               string FileName = Path.GetFileName(File);
 
                // Test at EN er med
                bool OK = false;
