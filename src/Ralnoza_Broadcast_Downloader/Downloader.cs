@@ -172,12 +172,15 @@ namespace ZendeZo
             OpenSettingsIni();
         }
 
-        // Åpner Settings.ini i programmet systemet bruker for filen
+        // Åpner Settings.ini i programmet systemet bruker for filen (xdg-open under Mono på Linux)
         private static void OpenSettingsIni()
         {
             try
             {
-                System.Diagnostics.Process.Start(new ProcessStartInfo(Path.GetFullPath(AllSettings.SettingsFileName)) { UseShellExecute = true });
+                string path = Path.GetFullPath(AllSettings.SettingsFileName);
+                System.Diagnostics.Process.Start(Environment.OSVersion.Platform == PlatformID.Unix
+                    ? new ProcessStartInfo("xdg-open", "\"" + path + "\"")
+                    : new ProcessStartInfo(path) { UseShellExecute = true });
             }
             catch (Exception ex)
             {
