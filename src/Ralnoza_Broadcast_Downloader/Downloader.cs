@@ -312,6 +312,7 @@ namespace ZendeZo
                     ToAll("DownloadFileAsync (ExternalFile_pre)", service.Name + " " + ex.Message, ex);
                 }
 
+                service.prevUrl = ""; // Prøv igjen ved neste sjekk
                 return new Result(false, ex.Message);
             }
 
@@ -338,6 +339,7 @@ namespace ZendeZo
             catch (Exception ex)
             {
                 ToAll("DownloadFileAsync - copy", service.Name, ex);
+                service.prevUrl = ""; // Prøv igjen ved neste sjekk
                 return new Result(false, ex.Message);
             }
 
@@ -465,7 +467,7 @@ namespace ZendeZo
         {
             //########
             public readonly string ThisDirectory = Path.GetDirectoryName(Assembly.GetEntryAssembly()!.Location) + Path.DirectorySeparatorChar;
-            public readonly string SettingsFileName = "Settings.ini";
+            public string SettingsFileName => File.Exists("Settings.ini") ? "Settings.ini" : ThisDirectory + "Settings.ini"; // Arbeidskatalog, ellers exe-mappen
             private const char Value = '=';
             public string username = "";
             public string password = "";
@@ -597,13 +599,13 @@ namespace ZendeZo
                             _destinationDirectory = value;
                             break;
                         case "EKSTERNFIL":                   //########
-                            _externalFile_post = value.ToLower();
+                            _externalFile_post = value;
                             break;
                         case "EKSTERNFILPOST":              //########
-                            _externalFile_post = value.ToLower();
+                            _externalFile_post = value;
                             break;
                         case "EKSTERNFILPRE":               //########
-                            _externalFile_pre = value.ToLower();
+                            _externalFile_pre = value;
                             break;
                         case "MINUTTER":                    //########
                             if (JB_Strings.isNumeric(value))

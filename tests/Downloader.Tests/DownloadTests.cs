@@ -128,6 +128,11 @@ public class DownloadTests
         Assert.True(File.Exists(Path.Combine(dir, "her.wav")));
         Assert.False(File.Exists(Path.Combine(dir, "borte.wav")));
         Assert.Contains("Error Process: Nedlastingen feilet for 1 fil.", Log.GetScreenLine());
+
+        // Samme XML: filen som feilet prøves igjen ved neste sjekk.
+        server.Routes["/borte.wav"] = (200, "lyd");
+        await Process(settings);
+        Assert.True(File.Exists(Path.Combine(dir, "borte.wav")));
     }
 
     [Fact]
@@ -145,10 +150,25 @@ public class DownloadTests
         Assert.False(new MainCode.Settings().GetAllSettings(false));
         Assert.Contains("Error GetAllSettings: Katalogen " + missing + " finnes ikke.", Log.GetScreenLine());
 
-        File.WriteAllText("Settings.ini", "Tjeneste=A\nKopierTil=\nMinutter=5\n");
+        File.WriteAllText("Settings.ini", "Tjeneste=A\nKopierTil=\nMinutter=5\nEksternFilPre=" + Path.Combine(dir, "Før.sh") + "\n");
         var settings = new MainCode.Settings();
         Assert.True(settings.GetAllSettings(false));
         Assert.Equal(settings.ThisDirectory, settings.destinationDirectory);
         Assert.True(Directory.Exists(settings.destinationDirectory));
+        Assert.Equal(Path.Combine(dir, "Før.sh"), settings.externalFilePre);
+
+        // Uten Settings.ini i arbeidskatalogen leses den fra exe-mappen.
+        File.Delete("Settings.ini");
+        string exeSettings = settings.ThisDirectory + "Settings.ini";
+        File.WriteAllText(exeSettings, "Tjeneste=exe\n");
+        try
+        {
+            Assert.True(settings.GetAllSettings(false));
+            Assert.Equal("exe", settings.ServiceList.Single().Name);
+        }
+        finally
+        {
+            File.Delete(exeSettings);
+        }
     }
 }
