@@ -29,7 +29,7 @@ namespace JBLibrary
       // Les inn settingne fra fila
       string Innhold, Verdi;
 
-      foreach (string En_Linje in files.ReadFrom(MailFilePath + MailFile))
+      foreach (string En_Linje in files.ReadFrom(MailFilePath + MailFile) ?? new List<string>())
       {
         if (En_Linje != "" && En_Linje.Contains("="))
         {
@@ -157,7 +157,8 @@ namespace JBLibrary
             {
                UseDefaultCredentials = false,
                Credentials = theNetworkCredential,
-               Port = Meg.Port
+               Port = Meg.Port,
+               EnableSsl = true
             };
 
             MailMessage mailMessage = new();

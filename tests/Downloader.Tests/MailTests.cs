@@ -1,5 +1,8 @@
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Diagnostics;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using JBLibrary;
 
@@ -10,7 +13,7 @@ public class MailTests
     // Mail leser Mail.ini fra arbeidskatalogen slik den var første gang Mail ble brukt.
     private static readonly string Dir = Helpers.NewWorkingFolder();
 
-    // Én SMTP-samtale uten TLS; svarer 554 på hilsenen når refuse er satt. Gir tilbake DATA.
+    // Én SMTP-samtale som krever STARTTLS før MAIL; svarer 554 på hilsenen når refuse er satt. Gir tilbake DATA.
     private static Task<string> SmtpServer(bool refuse, out int port)
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -22,13 +25,34 @@ public class MailTests
         {
             using var client = listener.AcceptTcpClient();
             listener.Stop();
-            var reader = new StreamReader(client.GetStream());
-            var writer = new StreamWriter(client.GetStream()) { AutoFlush = true, NewLine = "\r\n" };
+            Stream stream = client.GetStream();
+            var reader = new StreamReader(stream);
+            var writer = new StreamWriter(stream) { AutoFlush = true, NewLine = "\r\n" };
             var data = new StringBuilder();
             writer.WriteLine(refuse ? "554 nei takk" : "220 test");
             string? line;
             while (!refuse && (line = reader.ReadLine()) != null)
             {
+                if (line.StartsWith("EHLO") && stream is NetworkStream)
+                {
+                    writer.WriteLine("250-test\r\n250 STARTTLS");
+                    continue;
+                }
+                if (line == "STARTTLS")
+                {
+                    writer.WriteLine("220 klar");
+                    var tls = new SslStream(stream);
+                    tls.AuthenticateAsServer(Certificate());
+                    stream = tls;
+                    reader = new StreamReader(stream);
+                    writer = new StreamWriter(stream) { AutoFlush = true, NewLine = "\r\n" };
+                    continue;
+                }
+                if (line.StartsWith("MAIL") && stream is NetworkStream)
+                {
+                    writer.WriteLine("530 STARTTLS først");
+                    continue;
+                }
                 if (line == "DATA")
                 {
                     writer.WriteLine("354 send");
@@ -43,10 +67,21 @@ public class MailTests
         });
     }
 
+    // Selvsignert sertifikat fra openssl (Mono har ikke CertificateRequest), i PKCS12 som Mono kan lese.
+    private static X509Certificate2 Certificate()
+    {
+        string pfx = Path.Combine(Dir, "test.pfx");
+        Helpers.Script(Path.Combine(Dir, "sertifikat"), "cd \"" + Dir + "\" && openssl req -x509 -newkey rsa:2048 -nodes -keyout k.pem -out c.pem -subj /CN=127.0.0.1 -days 2"
+            + " && openssl pkcs12 -export -inkey k.pem -in c.pem -out test.pfx -passout pass: -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1");
+        Process.Start(Path.Combine(Dir, "sertifikat"))!.WaitForExit();
+        return new X509Certificate2(pfx, "");
+    }
+
     [Fact]
-    public async Task SendToWithAttachmentDeliversTheMessageAndTheFile()
+    public async Task SendToWithAttachmentDeliversTheMessageAndTheFileOverStartTls()
     {
         Environment.CurrentDirectory = Dir;
+        ServicePointManager.ServerCertificateValidationCallback = (_, _, _, _) => true; // Selvsignert testsertifikat
         var received = SmtpServer(false, out _);
         string attachment = Path.Combine(Dir, "vedlegg.txt");
         File.WriteAllText(attachment, "innhold");

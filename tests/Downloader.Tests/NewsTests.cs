@@ -43,6 +43,11 @@ public class NewsTests
         Assert.True(await news.AudioProcessing(file, "", dir + Path.DirectorySeparatorChar));
         Assert.Equal(new[] { "lyd", "StandardFormat", "Normalize", "Process", "Normalize" }, File.ReadAllLines(file));
         Assert.False(await news.AudioProcessing(Path.Combine(dir, "borte.wav"), "", dir + Path.DirectorySeparatorChar));
+
+        // Et skript som ikke lager noen fil lar filen stå.
+        Helpers.Script(Path.Combine(dir, "Process.bat"), "exit 0");
+        Assert.True(await news.AudioProcessing(file, "", dir + Path.DirectorySeparatorChar));
+        Assert.Equal(new[] { "lyd", "StandardFormat", "Normalize", "Process", "Normalize", "StandardFormat", "Normalize", "Normalize" }, File.ReadAllLines(file));
     }
 
     [Fact]

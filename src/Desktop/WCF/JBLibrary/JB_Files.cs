@@ -11,7 +11,7 @@ namespace JBLibrary
         public List<string> ReadFromAndExcludeEmpty(string path, bool logError)
         {
             List<string> all = ReadFrom(path);
-            all.RemoveAll(string.IsNullOrEmpty);
+            all?.RemoveAll(string.IsNullOrEmpty);
             return all;
         }
 

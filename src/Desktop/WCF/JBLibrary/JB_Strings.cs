@@ -56,6 +56,7 @@ namespace JBLibrary
                     I1 = Tekst.ToUpper().IndexOf(Fra.ToUpper());
                     if (I1 < 0) { Startfundet = false; }
                     else { Startfundet = true; }
+                    if (!Startfundet) { return ""; }
                 }
 
                 if (Slut)

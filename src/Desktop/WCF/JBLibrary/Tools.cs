@@ -87,7 +87,7 @@ namespace JBLibrary
             string tidSecond = DateTime.Now.Second.ToString();
             if (tidSecond.Length == 1) { tidSecond = "0" + tidSecond; }
 
-            return tidHour + Separator + tidMinute + Separator + tidSecond;
+            return DateToday(Separator) + Separator + tidHour + Separator + tidMinute + Separator + tidSecond;
         }
         public string DateYesterday(string Separator)
         {
@@ -175,8 +175,17 @@ namespace JBLibrary
                     return false;
                 }
 
+                if (!File.Exists(tmpFile))
+                {
+                    return false;
+                }
+
                 JBFiles.Delete(infile);
-                JBFiles.Copy(tmpFile, infile, "CallRunHiddenConsoleAsync");
+                if (!JBFiles.Copy(tmpFile, infile, "CallRunHiddenConsoleAsync"))
+                {
+                    return false;
+                }
+
                 JBFiles.Delete(tmpFile);
                 return true;
             }
