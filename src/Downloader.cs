@@ -119,10 +119,10 @@ namespace ZendeZo
                 if (_AllSettings.playTime.AddMinutes(2) < DateTime.Now)
                 {
                     //Station name with æøa replaced
-                    var oslokey = _AllSettings.StationName;
-                    oslokey = oslokey.Replace("æ", "ae").Replace("ø", "o").Replace("å", "aa");
+                    var stationName = _AllSettings.StationName;
+                    stationName = stationName.Replace("æ", "ae").Replace("ø", "o").Replace("å", "aa");
 
-                    string destFile = Path.Join(_AllSettings.destinationDirectory, "stikk_" + oslokey + "." + _AllSettings.format);
+                    string destFile = Path.Join(_AllSettings.destinationDirectory, "stikk_" + stationName + "." + _AllSettings.format);
 
                     // Replace the existing file with the dummy if their sizes differ
                     if (File.Exists("dummy.wav")) 
@@ -468,7 +468,7 @@ namespace ZendeZo
             //########
             public readonly string ThisDirectory = Path.GetDirectoryName(Assembly.GetEntryAssembly()!.Location) + Path.DirectorySeparatorChar;
             public string SettingsFileName => File.Exists("Settings.ini") ? "Settings.ini" : ThisDirectory + "Settings.ini"; // Arbeidskatalog, ellers exe-mappen
-            private const char Value = '=';
+            private const char Separator = '=';
             public string username = "";
             public string password = "";
             public int minutes = 0;
@@ -531,11 +531,11 @@ namespace ZendeZo
 
                 foreach (string fileString in readText)
                 {
-                    if ((fileString == "") || (!fileString.Contains(Value)))
+                    if ((fileString == "") || (!fileString.Contains(Separator)))
                         continue;
 
-                    string parameter = fileString[..fileString.IndexOf(Value)].Trim().ToUpper();
-                    string value = fileString.Substring(fileString.IndexOf(Value) + 1, fileString.Length - fileString.IndexOf(Value) - 1).Trim();
+                    string parameter = fileString[..fileString.IndexOf(Separator)].Trim().ToUpper();
+                    string value = fileString.Substring(fileString.IndexOf(Separator) + 1, fileString.Length - fileString.IndexOf(Separator) - 1).Trim();
 
                     switch (parameter)
                     {
@@ -686,16 +686,16 @@ namespace ZendeZo
 
             public string GetPrimaryServerName(Settings settings)
             {
-                string a = settings.serverPath + Name + "/" + settings.format + "/";
+                string xmlUrl = settings.serverPath + Name + "/" + settings.format + "/";
 
                 if (!string.IsNullOrEmpty(settings.samplerate)) // Check if sample rate setting exists    
                 {
-                    a = a + settings.samplerate + "/";
+                    xmlUrl = xmlUrl + settings.samplerate + "/";
                 }
 
-                a = a + Name + ".xml";
+                xmlUrl = xmlUrl + Name + ".xml";
 
-                return a;
+                return xmlUrl;
             }
 
             public Task<bool> GetXmlInfoAsync(Settings settings)

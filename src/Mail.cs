@@ -10,7 +10,7 @@ namespace JBLibrary
    {
       private readonly JB_Files files = new();
       private readonly JB_Strings strings = new();
-      private readonly Tools TORVIRIA = new();
+      private readonly Tools tools = new();
 
       private static readonly string MailFile = "Mail.ini";
       private static readonly string MailFilePath = Directory.GetCurrentDirectory() + Path.DirectorySeparatorChar;

@@ -419,7 +419,7 @@ partial class MainForm
         StartPosition = FormStartPosition.CenterScreen;
         Text = "Downloader";
         FormClosing += MainForm_FormClosing;
-        SizeChanged += Form1_SizeChanged;
+        SizeChanged += MainForm_SizeChanged;
         Menu.ResumeLayout(false);
         headerTextPanel.ResumeLayout(false);
         headerPanel.ResumeLayout(false);

@@ -259,7 +259,7 @@ public partial class MainForm : Form
         HideForm();
     }
 
-    private void Form1_SizeChanged(object sender, EventArgs e)
+    private void MainForm_SizeChanged(object sender, EventArgs e)
     {
         if (_hiding)
         {

@@ -91,12 +91,12 @@ namespace JBLibrary
         }
         public string DateYesterday(string Separator)
         {
-            var tomorrow = DateTime.Today.AddDays(-1);
+            var yesterday = DateTime.Today.AddDays(-1);
 
-            var year = tomorrow.Year.ToString().Substring(0, 4);
-            string month = tomorrow.Month.ToString();
+            var year = yesterday.Year.ToString().Substring(0, 4);
+            string month = yesterday.Month.ToString();
             if (month.Length == 1) { month = "0" + month; }
-            string day = tomorrow.Day.ToString();
+            string day = yesterday.Day.ToString();
             if (day.Length == 1) { day = "0" + day; }
 
             return year + Separator + month + Separator + day;
