@@ -100,7 +100,7 @@ namespace ZendeZo
 
                 while (!Shutdown && !WorkInProgress && !updateNow && sw.ElapsedMilliseconds < intervalMs)
                 {
-                    milliSecondsToNextUpdate = (int)Math.Clamp(intervalMs - sw.ElapsedMilliseconds, 0, (long)intervalMs);
+                    milliSecondsToNextUpdate = (int)Math.Clamp(intervalMs - sw.ElapsedMilliseconds, 0, intervalMs);
                     Thread.Sleep(100);
                     Application.DoEvents();                    
                 }

@@ -73,7 +73,7 @@ public partial class MainForm : Form
         _appStarted = true;
 
         string folderName = new System.IO.DirectoryInfo(AppContext.BaseDirectory).Name;
-        SetNotifyIconText(Application.ProductName + " 4.7 (" + folderName + ")");
+        SetNotifyIconText(Application.ProductName + " " + MainCode.versionNumber + " (" + folderName + ")");
 
         uiTimer.Start();
 
@@ -289,7 +289,7 @@ public partial class MainForm : Form
 
     private void omToolStripMenuItem_Click(object sender, EventArgs e)
     {
-        MessageBox.Show(Application.ProductName + Environment.NewLine + "Versjon 4.7", "Om", MessageBoxButtons.OK, MessageBoxIcon.Information);
+        MessageBox.Show(Application.ProductName + Environment.NewLine + "Versjon " + MainCode.versionNumber, "Om", MessageBoxButtons.OK, MessageBoxIcon.Information);
     }
 
     private void exitToolStripMenuItem_Click(object sender, EventArgs e)

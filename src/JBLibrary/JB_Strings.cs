@@ -100,8 +100,7 @@ namespace JBLibrary
 
         public bool isNumeric(string input)
         {
-            long number;
-            return long.TryParse(input, out number);
+            return long.TryParse(input, out _);
         }
     }
 }

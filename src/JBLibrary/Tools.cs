@@ -150,9 +150,7 @@ namespace JBLibrary
                 await Task.WhenAll(p.WaitForExitAsync(), outTask, errTask);
 
                 Log.ToDebug(FunctionName, outTask.Result, null, true);
-                var exit = p.ExitCode;
-
-                return exit == 0;
+                return p.ExitCode == 0;
             }
             catch (Exception ex)
             {
