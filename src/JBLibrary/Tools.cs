@@ -78,16 +78,7 @@ namespace JBLibrary
         }
         public string Date_TimeNow(string Separator)
         {
-            string tidHour = DateTime.Now.Hour.ToString();
-            if (tidHour.Length == 1) { tidHour = "0" + tidHour; }
-
-            string tidMinute = DateTime.Now.Minute.ToString();
-            if (tidMinute.Length == 1) { tidMinute = "0" + tidMinute; }
-
-            string tidSecond = DateTime.Now.Second.ToString();
-            if (tidSecond.Length == 1) { tidSecond = "0" + tidSecond; }
-
-            return DateToday(Separator) + Separator + tidHour + Separator + tidMinute + Separator + tidSecond;
+            return DateToday(Separator) + Separator + TimeNow(Separator);
         }
         public string DateYesterday(string Separator)
         {
